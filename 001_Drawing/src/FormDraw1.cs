@@ -295,6 +295,8 @@ namespace Drawing
         {
             // Free-drawing strokes go into the BGfx buffer and appear on screen only here.
             BGfx?.Render(e.Graphics);
+            // The path tests repaint their background and paths through the Paint event.
+            if (DwPattern != 0) base.OnPaint(e);
             if (EventType == 2 && DwPattern == 0) //only touch free drawing test need add this, other items will fillstatus.visible = false.
                 e.Graphics.DrawString(paintStatus, lblFillStatus.Font, Brushes.Yellow, new RectangleF(lblFillStatus.Location.X, lblFillStatus.Location.Y,
                     lblFillStatus.Width, lblFillStatus.Height), ValueStringFormat);

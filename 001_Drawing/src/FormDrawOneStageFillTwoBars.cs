@@ -9,7 +9,6 @@ using Drawing.SelsaTia;
 using Drawing.Device;
 using Drawing.Win32Api;
 using Drawing.WindowsUsb;
-using MtrfDotNetSDKImplentSample;
 
 namespace Drawing
 {

@@ -264,10 +264,12 @@ namespace Drawing
         {
             for (int ix = 0; ix < r.MaxPoints; ix++)
             {
-                // A slot with zero flags is not touching; it counts toward the all-lifted check.
+                // A slot with zero flags is not touching; it counts toward the all-lifted check,
+                // and a lifted finger's line is marked so that touching again breaks it.
                 if (r.Points[ix].flags == 0)
                 {
                     tipOffCnt++;
+                    if (r.Points[ix].id > 0 && r.Points[ix].id <= Fingers) _pointsHistories[r.Points[ix].id - 1].TipOff = true;
                     continue;
                 }
                 int id = r.Points[ix].id;

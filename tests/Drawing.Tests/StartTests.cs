@@ -1,0 +1,52 @@
+using Xunit;
+
+namespace Drawing.Tests
+{
+    [Collection("Display")]
+    public class StartTests
+    {
+        private readonly DisplayFixture _x;
+
+        public StartTests(DisplayFixture x)
+        {
+            _x = x;
+        }
+
+        [Fact]
+        public void DialogWithNoInputEndsWhenTimeIsUp()
+        {
+            string output = Station.Run(_x.Display, null, "FormDraw1", "DwPattern=1", "EventType=2", "TpWidth=1280", "TpHeight=800",
+                "DwPathWid=60", "DwPathHei=60", "TimeLimit=2", "FailLimit=3", "PointSize=3");
+            Assert.Equal("FAIL (Time is up.)", output);
+        }
+
+        [Fact]
+        public void EscapeCancelsTheDialog()
+        {
+            using (var p = Station.Start(_x.Display, null, "FormDraw1", "DwPattern=1", "EventType=2", "TpWidth=1280", "TpHeight=800",
+                "DwPathWid=60", "DwPathHei=60", "TimeLimit=20", "FailLimit=3", "PointSize=3"))
+            {
+                Station.Tool(_x.Display, "xdotool", "search --sync --name ^FormDraw$ windowfocus --sync sleep 1 key Escape");
+                Assert.True(p.WaitForExit(20000));
+                Assert.Equal("FAIL (User Canceled)", p.StandardOutput.ReadToEnd().Trim());
+            }
+        }
+
+        [Fact]
+        public void UnknownDialogOrFieldIsRefused()
+        {
+            using (var p = Station.Start(null, null, "FormNothing"))
+            {
+                p.WaitForExit();
+                Assert.Equal(2, p.ExitCode);
+                Assert.Contains("unknown dialog", p.StandardError.ReadToEnd());
+            }
+            using (var p = Station.Start(_x.Display, null, "FormDraw1", "NoSuchField=1"))
+            {
+                p.WaitForExit();
+                Assert.Equal(2, p.ExitCode);
+                Assert.Contains("unknown field", p.StandardError.ReadToEnd());
+            }
+        }
+    }
+}
