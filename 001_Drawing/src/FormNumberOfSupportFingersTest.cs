@@ -83,7 +83,7 @@ namespace Drawing
                    _device =  SolroviaDevice.OpenDevice(hidInfo, MAXIMUM_ALLOWED);
                }
 
-            if (_device == null)
+            if (_device == null || _device == SolroviaDevice.NullDevice)
             {
                 // isAccessManager marks that this form owns device_manager; only then is its list
                 // cleared on close.
