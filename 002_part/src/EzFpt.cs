@@ -28,7 +28,8 @@ internal static class EzFpt
         TcpClient tcpClient = new TcpClient();
         // A port that does not parse as a number falls back to 21, the standard FTP control port.
         int intPort = (int.TryParse(port, out intPort)) ? intPort : 21;
-        bool WaitConnect = tcpClient.BeginConnect(ipV4Addr, intPort, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(timeout));
+        // A refused connection also completes the wait, so only a connected client counts.
+        bool WaitConnect = tcpClient.BeginConnect(ipV4Addr, intPort, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(timeout)) && tcpClient.Connected;
         tcpClient.Close();
         return WaitConnect;
     }
