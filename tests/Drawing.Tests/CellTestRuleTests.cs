@@ -194,7 +194,7 @@ namespace Drawing.Tests
         }
 
         [Fact]
-        public void QueryOfAMissingFolderFails()
+        public void QueryListsAFolderAndFailsOnAMissingOne()
         {
             string root = Path.Combine(Path.GetTempPath(), "ftpq-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
@@ -204,7 +204,8 @@ namespace Drawing.Tests
                 string errMsg;
                 try
                 {
-                    Assert.False(EzFpt.Query("anonymous", "x", "127.0.0.1", port.ToString(), "/missing", out errMsg));
+                    Assert.True(EzFpt.Query("anonymous", "x", "127.0.0.1", port.ToString(), "/", out errMsg, 5000, 5000));
+                    Assert.False(EzFpt.Query("anonymous", "x", "127.0.0.1", port.ToString(), "/missing", out errMsg, 5000, 5000));
                     Assert.Equal("FTP Query Error !", errMsg);
                 }
                 finally

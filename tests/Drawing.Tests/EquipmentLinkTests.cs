@@ -160,7 +160,6 @@ namespace Drawing.Tests
                     string back = local + ".back";
                     Assert.Equal("OK", Station.Run(null, null, "ftp", "download", "anonymous", "x", url, back));
                     Assert.Equal(data, File.ReadAllBytes(back));
-                    Assert.Equal("OK", Station.Run(null, null, "ftp", "query", "anonymous", "x", "127.0.0.1", port.ToString(), "/"));
                 }
                 finally
                 {

@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Threading;
 using Xunit;
 
 namespace Drawing.Tests
@@ -61,8 +60,8 @@ namespace Drawing.Tests
             var script = Script.Of(Script.Stroke("touch", new Point(200, 400), new Point(1000, 400)));
             using (var p = Station.Start(_x.Display, script, "FormDraw1", "DwPattern=0", "EventType=2", "TimeLimit=5", "PointSize=5", "TpWidth=1280", "TpHeight=800"))
             {
-                Thread.Sleep(3500);
-                Assert.Equal(Color.Red.ToArgb(), Station.Pixel(_x.Display, 600, 400).ToArgb());
+                using (Bitmap shot = Station.WaitForScreen(_x.Display, p, s => s.GetPixel(600, 400).ToArgb() == Color.Red.ToArgb()))
+                    Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(600, 400).ToArgb());
                 Assert.Equal("PASS (Touch Free Drawing)", p.StandardOutput.ReadToEnd().Trim());
             }
         }
@@ -79,10 +78,9 @@ namespace Drawing.Tests
             var script = Script.Of(Script.Stroke("touch", new Point(200, 300), new Point(1000, 300)));
             using (var p = Station.Start(_x.Display, script, "FormDraw1", "DwPattern=0", "EventType=0", "TpWidth=1280", "TpHeight=800"))
             {
-                Thread.Sleep(3500);
-                Assert.Equal(Color.Cyan.ToArgb(), Station.Pixel(_x.Display, 600, 300).ToArgb());
-                Station.Tool(_x.Display, "xdotool", "search --sync --name ^FormDraw$ windowfocus --sync key Escape");
-                Assert.True(p.WaitForExit(20000));
+                using (Bitmap shot = Station.WaitForScreen(_x.Display, p, s => s.GetPixel(600, 300).ToArgb() == Color.Cyan.ToArgb()))
+                    Assert.Equal(Color.Cyan.ToArgb(), shot.GetPixel(600, 300).ToArgb());
+                Station.Escape(_x.Display, p, "FormDraw");
             }
         }
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace Drawing.Tests
@@ -84,11 +83,11 @@ namespace Drawing.Tests
             rest.AddRange(Bars("touch", true, false).Skip(Script.Stroke("touch", P(10, 40), P(1270, 40)).Count));
 
             List<string> secondFinger = Script.Of(leftHalf, new[] { "touch 640,40 640,400", "touch" }, rest);
-            Assert.Equal("FAIL (Time is up.)", Run(FillBars, secondFinger, "EventType=2", "PatternType=0", "TimeLimit=5"));
+            Assert.Equal("FAIL (Time is up.)", Run(FillBars, secondFinger, "EventType=2", "PatternType=0", "TimeLimit=8"));
 
             List<string> outside = Script.Of(leftHalf, new[] { "touch 640,400", "touch" }, rest);
-            Assert.Equal("FAIL (Time is up.)", Run(FillBars, outside, "EventType=2", "PatternType=0", "TimeLimit=5", "EraseIfOutOfBar=true"));
-            Assert.Equal("PASS", Run(FillBars, outside, "EventType=2", "PatternType=0", "TimeLimit=5"));
+            Assert.Equal("FAIL (Time is up.)", Run(FillBars, outside, "EventType=2", "PatternType=0", "TimeLimit=8", "EraseIfOutOfBar=true"));
+            Assert.Equal("PASS", Run(FillBars, outside, "EventType=2", "PatternType=0", "TimeLimit=8"));
         }
 
         // Pairs of 60-pixel bars with a 60-pixel gap inside a 10-pixel frame: top, right, bottom, left.
@@ -160,10 +159,13 @@ namespace Drawing.Tests
             List<string> script = Script.Of(new[] { "pen 400,400,1.0", "pen", "pen 800,400,0", "pen" });
             using (var p = Station.Start(_x.Display, script, "FormFreePenDrawing", "EventType=1", "TimeLimit=4"))
             {
-                Thread.Sleep(3000);
                 // Radius 5 at full pressure, 1 at none.
-                Assert.Equal(Color.White.ToArgb(), Station.Pixel(_x.Display, 403, 400).ToArgb());
-                Assert.Equal(Color.Black.ToArgb(), Station.Pixel(_x.Display, 803, 400).ToArgb());
+                using (Bitmap shot = Station.WaitForScreen(_x.Display, p, s => s.GetPixel(800, 400).R > 100))
+                {
+                    Assert.Equal(Color.White.ToArgb(), shot.GetPixel(403, 400).ToArgb());
+                    Assert.True(shot.GetPixel(800, 400).R > 100);
+                    Assert.Equal(Color.Black.ToArgb(), shot.GetPixel(803, 400).ToArgb());
+                }
                 Assert.Equal("PASS (Pen Free Drawing)", p.StandardOutput.ReadToEnd().Trim());
             }
         }

@@ -26,8 +26,7 @@ namespace Drawing.Tests
             using (var p = Station.Start(_x.Display, null, "FormDraw1", "DwPattern=1", "EventType=2", "TpWidth=1280", "TpHeight=800",
                 "DwPathWid=60", "DwPathHei=60", "TimeLimit=20", "FailLimit=3", "PointSize=3"))
             {
-                Station.Tool(_x.Display, "xdotool", "search --sync --name ^FormDraw$ windowfocus --sync sleep 1 key Escape");
-                Assert.True(p.WaitForExit(20000));
+                Station.Escape(_x.Display, p, "FormDraw");
                 Assert.Equal("FAIL (User Canceled)", p.StandardOutput.ReadToEnd().Trim());
             }
         }
