@@ -185,11 +185,13 @@ namespace Drawing.Tests
         }
 
         [Fact]
-        public void FingerCountOpensTheGivenDevicePath()
+        public void FingerCountOpensTheGivenDevicePathOrScansWhenItDoesNotOpen()
         {
             List<string> two = Script.Of(new[] { "touch 100,300 300,300", "touch" });
             Assert.Equal("PASS", Station.Run(_x.Display, two, "FormNumberOfSupportFingersTest", "CheckFingers=2", "TimeLimit=5",
                 "devPath=" + HidStandInTests.TouchPath.ToUpperInvariant()));
+            Assert.Equal("PASS", Station.Run(_x.Display, two, "FormNumberOfSupportFingersTest", "CheckFingers=2", "TimeLimit=5",
+                @"devPath=\\?\hid#nothing"));
         }
     }
 }

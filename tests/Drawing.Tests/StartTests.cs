@@ -1,3 +1,5 @@
+using System;
+using System.Drawing;
 using Xunit;
 
 namespace Drawing.Tests
@@ -21,11 +23,14 @@ namespace Drawing.Tests
         }
 
         [Fact]
-        public void EscapeCancelsTheDialog()
+        public void DialogShowsItsPathsAndEscapeCancelsIt()
         {
             using (var p = Station.Start(_x.Display, null, "FormDraw1", "DwPattern=1", "EventType=2", "TpWidth=1280", "TpHeight=800",
                 "DwPathWid=60", "DwPathHei=60", "TimeLimit=20", "FailLimit=3", "PointSize=3"))
             {
+                // Corners in saddle brown, the border bands in gray.
+                Func<Bitmap, bool> paths = s => s.GetPixel(30, 30).ToArgb() == Color.SaddleBrown.ToArgb() && s.GetPixel(640, 30).ToArgb() == Color.Gray.ToArgb();
+                using (Bitmap shot = Station.WaitForScreen(_x.Display, p, paths)) Assert.True(paths(shot));
                 Station.Escape(_x.Display, p, "FormDraw");
                 Assert.Equal("FAIL (User Canceled)", p.StandardOutput.ReadToEnd().Trim());
             }
