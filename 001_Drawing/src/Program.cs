@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -40,9 +40,14 @@ namespace Drawing
             if (args.Length == 6 && args[0] == "celltest") return CellTest(args);
             if ((verb == "ftp query" && args.Length == 7) || ((verb == "ftp upload" || verb == "ftp download") && args.Length == 6))
                 return Ftp(args);
-            if (args.Length == 0 || Array.IndexOf(Dialogs, args[0]) < 0)
+            if (args.Length == 0)
             {
-                Console.Error.WriteLine("unknown dialog or verb '" + string.Join(" ", args) + "'; " + Usage);
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+            if (Array.IndexOf(Dialogs, args[0]) < 0)
+            {
+                Console.Error.WriteLine("unknown dialog or verb '" + string.Join(" ", args) + "'");
                 return 2;
             }
             return RunDialog(args);
