@@ -236,6 +236,21 @@ NTSTATUS HidP_GetLinkCollectionNodes(HIDP_LINK_COLLECTION_NODE *LinkCollectionNo
     return HIDP_STATUS_SUCCESS;
 }
 
+/* The fields button and value caps share (the two structures name them alike). */
+#define FILL_CAPS(c, pp, it, node, index)                \
+    do {                                                 \
+        memset((c), 0, sizeof *(c));                     \
+        (c)->UsagePage = (it)->page;                     \
+        (c)->ReportID = (pp)->report_id;                 \
+        (c)->LinkCollection = (it)->link;                \
+        (c)->LinkUsage = (node)->LinkUsage;              \
+        (c)->LinkUsagePage = (node)->LinkUsagePage;      \
+        (c)->IsAbsolute = 1;                             \
+        (c)->ReportCount = 1;                            \
+        (c)->NotRange.Usage = (it)->usage;               \
+        (c)->NotRange.DataIndex = (uint16_t)(index);     \
+    } while (0)
+
 /* The caps of one kind (buttons or values) of an input report; the device has no others. */
 static NTSTATUS get_caps(int ReportType, void *caps, uint16_t *length, void *PreparsedData, int button)
 {
@@ -253,31 +268,13 @@ static NTSTATUS get_caps(int ReportType, void *caps, uint16_t *length, void *Pre
         const HIDP_LINK_COLLECTION_NODE *node = &pp->node[it->link];
         if (button) {
             HIDP_BUTTON_CAPS *c = (HIDP_BUTTON_CAPS *)caps + k++;
-            memset(c, 0, sizeof *c);
-            c->UsagePage = it->page;
-            c->ReportID = pp->report_id;
-            c->LinkCollection = it->link;
-            c->LinkUsage = node->LinkUsage;
-            c->LinkUsagePage = node->LinkUsagePage;
-            c->IsAbsolute = 1;
-            c->ReportCount = 1;
-            c->NotRange.Usage = it->usage;
-            c->NotRange.DataIndex = (uint16_t)i;
+            FILL_CAPS(c, pp, it, node, i);
         } else {
             HIDP_VALUE_CAPS *c = (HIDP_VALUE_CAPS *)caps + k++;
-            memset(c, 0, sizeof *c);
-            c->UsagePage = it->page;
-            c->ReportID = pp->report_id;
-            c->LinkCollection = it->link;
-            c->LinkUsage = node->LinkUsage;
-            c->LinkUsagePage = node->LinkUsagePage;
-            c->IsAbsolute = 1;
+            FILL_CAPS(c, pp, it, node, i);
             c->BitSize = (uint16_t)it->bits;
-            c->ReportCount = 1;
             c->LogicalMin = it->min;
             c->LogicalMax = it->max;
-            c->NotRange.Usage = it->usage;
-            c->NotRange.DataIndex = (uint16_t)i;
         }
     }
     return HIDP_STATUS_SUCCESS;
