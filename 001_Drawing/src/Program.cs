@@ -89,7 +89,7 @@ namespace Drawing
             TcpClient peer;
             if (listen)
             {
-                TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[2], CultureInfo.InvariantCulture));
+                TcpListener listener = new TcpListener(IPAddress.Any, int.Parse(args[2], CultureInfo.InvariantCulture));
                 listener.Start();
                 Console.WriteLine("listening on " + listener.LocalEndpoint);
                 peer = listener.AcceptTcpClient();

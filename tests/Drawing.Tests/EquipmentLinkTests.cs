@@ -171,27 +171,13 @@ namespace Drawing.Tests
     }
 
     /// <summary>
-    /// An FTP server on 127.0.0.1 (Debian's python3-pyftpdlib) whose sessions start in binary
-    /// mode, since Mono's FtpWebRequest asks for a file's SIZE without sending TYPE I.
+    /// The FTP server stand-in, stubs/ftp/ftpserver.py, on 127.0.0.1.
     /// </summary>
     public static class FtpServer
     {
-        private const string Script =
-            "import sys\n" +
-            "from pyftpdlib.authorizers import DummyAuthorizer\n" +
-            "from pyftpdlib.handlers import FTPHandler\n" +
-            "from pyftpdlib.servers import FTPServer\n" +
-            "class Handler(FTPHandler):\n" +
-            "    def on_connect(self):\n" +
-            "        self._current_type = 'i'\n" +
-            "Handler.authorizer = DummyAuthorizer()\n" +
-            "Handler.authorizer.add_anonymous(sys.argv[2], perm='elradfmw')\n" +
-            "FTPServer(('127.0.0.1', int(sys.argv[1])), Handler).serve_forever()\n";
-
         public static Process Start(int port, string root)
         {
-            string path = Path.Combine(Path.GetTempPath(), "ftpserver-" + Guid.NewGuid().ToString("N") + ".py");
-            File.WriteAllText(path, Script);
+            string path = Path.Combine(Path.GetDirectoryName(Station.Exe), "ftpserver.py");
             Process server = Process.Start(new ProcessStartInfo("/usr/bin/python3", path + " " + port + " " + root) { UseShellExecute = false, RedirectStandardError = true });
             for (int i = 0; i < 50; i++)
             {
