@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.Drawing;
 using Xunit;
 
@@ -76,11 +78,12 @@ namespace Drawing.Tests
         public void DynamicRendererDrawsTheStrokes()
         {
             var script = Script.Of(Script.Stroke("touch", new Point(200, 300), new Point(1000, 300)));
-            using (var p = Station.Start(_x.Display, script, "FormDraw1", "DwPattern=0", "EventType=0", "TpWidth=1280", "TpHeight=800"))
+            Func<Process> start = () => Station.Start(_x.Display, script, "FormDraw1", "DwPattern=0", "EventType=0", "TpWidth=1280", "TpHeight=800");
+            using (var p = start())
             {
                 using (Bitmap shot = Station.WaitForScreen(_x.Display, p, s => s.GetPixel(600, 300).ToArgb() == Color.Cyan.ToArgb()))
                     Assert.Equal(Color.Cyan.ToArgb(), shot.GetPixel(600, 300).ToArgb());
-                Station.Escape(_x.Display, p, "FormDraw");
+                Station.Escape(_x.Display, p, start, "FormDraw").Dispose();
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using Xunit;
 
@@ -25,14 +26,15 @@ namespace Drawing.Tests
         [Fact]
         public void DialogShowsItsPathsAndEscapeCancelsIt()
         {
-            using (var p = Station.Start(_x.Display, null, "FormDraw1", "DwPattern=1", "EventType=2", "TpWidth=1280", "TpHeight=800",
-                "DwPathWid=60", "DwPathHei=60", "TimeLimit=20", "FailLimit=3", "PointSize=3"))
+            Func<Process> start = () => Station.Start(_x.Display, null, "FormDraw1", "DwPattern=1", "EventType=2", "TpWidth=1280", "TpHeight=800",
+                "DwPathWid=60", "DwPathHei=60", "TimeLimit=20", "FailLimit=3", "PointSize=3");
+            using (var p = start())
             {
                 // Corners in saddle brown, the border bands in gray.
                 Func<Bitmap, bool> paths = s => s.GetPixel(30, 30).ToArgb() == Color.SaddleBrown.ToArgb() && s.GetPixel(640, 30).ToArgb() == Color.Gray.ToArgb();
                 using (Bitmap shot = Station.WaitForScreen(_x.Display, p, paths)) Assert.True(paths(shot));
-                Station.Escape(_x.Display, p, "FormDraw");
-                Assert.Equal("FAIL (User Canceled)", p.StandardOutput.ReadToEnd().Trim());
+                using (Process ended = Station.Escape(_x.Display, p, start, "FormDraw"))
+                    Assert.Equal("FAIL (User Canceled)", ended.StandardOutput.ReadToEnd().Trim());
             }
         }
 
