@@ -144,10 +144,12 @@ internal static class EzFpt
                 fs.Read(data, 0, data.Length);
                 fs.Close();
 
-                Stream stream = req.GetRequestStream();
-                stream.Write(data, 0, data.Length);
-                stream.Flush();
-                stream.Close();
+                using (Stream stream = req.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                    stream.Flush();
+                    stream.Close();
+                }
             }
         }
         catch
@@ -178,7 +180,8 @@ internal static class EzFpt
                 req.Credentials = new NetworkCredential(username, password);
             }
             req.KeepAlive = false;
-            fileSize = (int)req.GetResponse().ContentLength;
+            using (WebResponse sizeRes = req.GetResponse())
+                fileSize = (int)sizeRes.ContentLength;
 
             // An FtpWebRequest can be sent only once, so the download needs a fresh request with
             // the credentials set again.
@@ -217,9 +220,18 @@ internal static class EzFpt
             }
         }
 
-        FileStream fs = new FileStream(localFilePath, FileMode.Create);
+        FtpWebResponse res;
+        try
+        {
+            res = (FtpWebResponse)req.GetResponse();
+        }
+        catch (WebException)
+        {
+            errMsg = "FTP Download Request Error !";
+            return false;
+        }
 
-        FtpWebResponse res = (FtpWebResponse)req.GetResponse();
+        FileStream fs = new FileStream(localFilePath, FileMode.Create);
 
         try
         {
@@ -243,9 +255,13 @@ internal static class EzFpt
                 if (stream != null) stream.Close();
             }
         }
-        catch (WebException)
+        catch (Exception ex) when (ex is WebException || ex is IOException)
         {   // PC maybe turned off
             errMsg = "FTP Download Not Completed !";
+        }
+        finally
+        {
+            fs.Close();
         }
 
         res.Close();

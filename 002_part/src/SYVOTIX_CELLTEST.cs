@@ -339,7 +339,7 @@ public static class SYVOTIX_CellTest
                     ICTestResultEventReportCommandAck ack05 = new ICTestResultEventReportCommandAck();
                     ack05.EQPType = "P";
                     ack05.Command = "21";
-                    ack05.Type = "04";
+                    ack05.Type = "06";
                     ack05.PanelID = PanelID;
 
                     if (cmd25.CheckSize(data, datalength))

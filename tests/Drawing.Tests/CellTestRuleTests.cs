@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 using CellTest = SYVOTIX_CellTest;
@@ -49,6 +52,7 @@ namespace Drawing.Tests
         {
             Assert.Equal("E21040PANEL0001           ", Ack(EquipmentLinkTests.CellDataReport));
             Assert.Equal(CellTest.State.RunTest, CellTest.CurrentState);
+            Assert.Equal("P21060PANEL0001           ", Text(CellTest.GetAckInByteArray(CellTest.GetCellTestResult())));
             Assert.Equal("E21042PANEL0001           ", Ack(EquipmentLinkTests.CellDataReport + "X"));
 
             Assert.Equal("E210201", Ack("P21011100100"));
@@ -191,6 +195,27 @@ namespace Drawing.Tests
             string errMsg;
             Assert.False(EzFpt.DownloadReq("", "", "ftp://127.0.0.1:9/none.bin", Path.GetTempFileName(), out errMsg));
             Assert.Equal("FTP Download Request Error !", errMsg);
+
+            // A server that answers the size request and is gone before the download request.
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = server.AcceptTcpClient())
+                {
+                    server.Stop();
+                    StreamReader reader = new StreamReader(client.GetStream());
+                    StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    writer.WriteLine("220 ready");
+                    for (string line; (line = reader.ReadLine()) != null && !line.StartsWith("QUIT");)
+                        writer.WriteLine(line.StartsWith("USER") ? "331 password" : line.StartsWith("SIZE") ? "213 12" : line.StartsWith("PWD") ? "257 \"/\"" : "230 ok");
+                    writer.WriteLine("221 bye");
+                }
+            });
+            string local = Path.Combine(Path.GetTempPath(), "ftpdl-" + Guid.NewGuid().ToString("N"));
+            Assert.False(EzFpt.DownloadReq("", "", "ftp://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/panel.bin", local, out errMsg));
+            Assert.Equal("FTP Download Request Error !", errMsg);
+            Assert.False(File.Exists(local));
         }
 
         [Fact]

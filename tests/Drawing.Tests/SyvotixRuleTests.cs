@@ -20,6 +20,7 @@ namespace Drawing.Tests
         [InlineData("ICTPNR,X,,", null, "ICTPNR Data Error")]
         [InlineData("ICTPONOFF,S,,,,,OFF", "ICTPONOFF,C,0,,FIX1,PC1", "Server REQ OFF")]
         [InlineData("ICTPONOFF,S,,,,,GO", null, "ICTPONOFF Data Error")]
+        [InlineData("ICTPONOFF,S,,,,", null, "ICTPONOFF Data Error")]
         [InlineData("ICTPONOFF,C,0,", null, "Client Acked OK")]
         [InlineData("ICTPONOFF,C,1,", null, "Client Acked NG")]
         [InlineData("ICTPONOFF,X,,", null, "ICTPONOFF Data Error")]
@@ -28,6 +29,7 @@ namespace Drawing.Tests
         [InlineData("ICTPEVENT,X,,", null, "ICTPEVENT Data Error")]
         [InlineData("ICTPEVENTON,S,,,,,1", "ICTPEVENTON,C,0,", "Event NG")]
         [InlineData("ICTPEVENTON,S,,,,,7", "ICTPEVENTON,C,0,", "ICTPEVENTON Data Error")]
+        [InlineData("ICTPEVENTON,S,,,", "ICTPEVENTON,C,0,", "ICTPEVENTON Data Error")]
         [InlineData("ICTPEVENTON,C,0,", null, "Client Acked OK")]
         [InlineData("ICTPEVENTON,C,1,", null, "Client Acked NG")]
         [InlineData("ICTPEVENTON,X,,", null, "ICTPEVENTON Data Error")]
@@ -45,10 +47,13 @@ namespace Drawing.Tests
         [InlineData("ICTPRTR,C,,,,,1", "ICTPRTR,S,0,", "Test FAIL")]
         [InlineData("ICTPRTR,C,,,,,4", "ICTPRTR,S,0,", "One Open")]
         [InlineData("ICTPRTR,C,,,,,9", null, "ICTPRTR Result Error")]
+        [InlineData("ICTPRTR,C,,,", null, "ICTPRTR Result Error")]
         [InlineData("ICTPRONOFF,C,,,,,ON", "ICTPRONOFF,S,0,", "Run Start")]
         [InlineData("ICTPRONOFF,C,,,,,UP", null, "ICTPRONOFF Data Error")]
+        [InlineData("ICTPRONOFF,C,,,,", null, "ICTPRONOFF Data Error")]
         [InlineData("ICTPEVENT,C,,,,,1", "ICTPEVENT,S,0,", "Sync End")]
         [InlineData("ICTPEVENT,C,,,,,5", null, "ICTPEVENT Data Error")]
+        [InlineData("ICTPEVENT,C,,,", null, "ICTPEVENT Data Error")]
         public void ClientLinesGetTheirReply(string line, string reply, string message)
         {
             SYVOTIX_Trans trans = Trans();
