@@ -386,13 +386,14 @@ namespace Drawing
             for (int fingerIdx = 0; fingerIdx < this.Fingers; fingerIdx++)
             {
                 pathSts = PathStatus[fingerIdx];
-                // A trailing path letter or marker means the finger was last seen between corners.
-                // Each tick feeds it back through SetPathTxtIn. If the finger has lifted there,
-                // that becomes a broken-line error plus a "Z". If it is still touching, the same
-                // character is already at the end and nothing is added.
+                // A trailing path letter means the finger was last seen between corners; the "0"
+                // marker follows the corner that completed a path. Each tick feeds a letter back
+                // through SetPathTxtIn. If the finger has lifted there, that becomes a
+                // broken-line error plus a "Z". If it is still touching, the same character is
+                // already at the end and nothing is added.
                 string lastChar = pathSts.Substring(pathSts.Length - 1);
                 Trace.WriteLine("pathSts: " + pathSts);
-                if (!("1234Z".Contains(lastChar) || pathSts == "0"))
+                if (!("01234Z".Contains(lastChar) || pathSts == "0"))
                 {
                     SetPathTxtIn(lastChar, fingerIdx);
                 }
@@ -1103,8 +1104,8 @@ namespace Drawing
                 if (this.InvokeRequired)
                     this.Invoke(new MethodInvoker(DisplayDrawStatus));
                 else DisplayDrawStatus();
+                _timerBusy = false;
             }
-            _timerBusy = false;
         }
         #endregion
         #region RealTimeStylus Events
@@ -1387,11 +1388,12 @@ namespace Drawing
             {
                 int id = data.Stylus.Id;
                 int idx = IdLst.FindIndex(0, s => s == id);
-                if (idx < 0 || idx > Fingers - 1) return;
+                if (idx < 0) return;
 
                 // Marks the lift before the id is released. DisplayDrawStatus then penalises the
-                // lift if it happened between corners.
-                LineBroken[idx] = true;
+                // lift if it happened between corners. A contact beyond the allowed count is only
+                // released.
+                if (idx <= Fingers - 1) LineBroken[idx] = true;
                 RemoveId(id);
 
                 

@@ -264,10 +264,11 @@ namespace Drawing
          {
             var status = PathStatus[i];
             var last = status.Substring(status.Length - 1);
-            // Once a finger is lifted, its status must end on a corner or "Z". Any other last
-            // character (road, "O" or the "0" marker) counts as a break. A status of just "0" is
-            // the fresh state after a clear, when LineBroken is already true.
-            bool notBroken = "123456789ABCZ".Contains(last) || status == "0";
+            // Once a finger is lifted, its status must end on a corner, "Z" or the "0" marker that
+            // follows the corner completing a path. Any other last character (road or "O")
+            // counts as a break. A status of just "0" is the fresh state after a clear, when
+            // LineBroken is already true.
+            bool notBroken = "0123456789ABCZ".Contains(last) || status == "0";
             if (!notBroken) CheckLineBroken(i);
          }
 
@@ -462,7 +463,7 @@ namespace Drawing
       {
          // 底盤(背景)繪圖
          var rctBkgnd = new Rectangle(0, 0, Width, Height);
-         _ThisGraphics.FillRectangle(new SolidBrush(BlackBkgnd ? Color.Black : Color.Ivory), rctBkgnd);
+         using (var brush = new SolidBrush(BlackBkgnd ? Color.Black : Color.Ivory)) _ThisGraphics.FillRectangle(brush, rctBkgnd);
          DrawRectangleCorners(Color.Gray, Color.SaddleBrown, Color.DarkSlateGray);
       }
 
@@ -531,11 +532,11 @@ namespace Drawing
          // Roads are filled first so corner colours land on top where the road rectangles overlap
          // them; inner crossings keep the road colour.
          var rctPath1 = new[] { AreaU, AreaE, AreaF, AreaD, AreaL, AreaG, AreaH, AreaR };
-         _ThisGraphics.FillRectangles(new SolidBrush(clrPath), rctPath1);
+         using (var brush = new SolidBrush(clrPath)) _ThisGraphics.FillRectangles(brush, rctPath1);
          var rctCnr1 = new[] { Area1, Area4, Area9, AreaC };
-         _ThisGraphics.FillRectangles(new SolidBrush(clrCnr1), rctCnr1);
+         using (var brush = new SolidBrush(clrCnr1)) _ThisGraphics.FillRectangles(brush, rctCnr1);
          var rctCnr2 = new[] { Area2, Area3, Area5, Area6, Area7, Area8, AreaA, AreaB };
-         _ThisGraphics.FillRectangles(new SolidBrush(clrCnr2), rctCnr2);
+         using (var brush = new SolidBrush(clrCnr2)) _ThisGraphics.FillRectangles(brush, rctCnr2);
       }
 
       // Paint a finished path with its two end corners
@@ -593,6 +594,8 @@ namespace Drawing
                _ThisGraphics.FillRectangle(brshCnr, AreaC);
                break;
          }
+         brshPath.Dispose();
+         brshCnr.Dispose();
       }
 
       private Color CheckReportPoint(int x, int y, int idx)
@@ -808,8 +811,8 @@ namespace Drawing
             // PercentAll1 sums both fingers, each scored out of 8 paths. It passes 99 only when
             // the fingers together count all 8, e.g. 4 + 4 paths = 50 + 50.
             PercentAll1 += Percent1[idx] - Percent0[idx];
-            // Marks where a change was counted. DisplayDrawStatus treats a trailing "0" like a
-            // road, so lifting before the next corner is entered counts as a break.
+            // Marks where a change was counted. DisplayDrawStatus treats a trailing "0" like the
+            // corner before it, so lifting there is no break.
             PathStatus[idx] += "0"; // 區分路線狀態...
             // The thread only marshals DisplayDrawStatus onto the UI thread through Invoke, so the
             // label updates before the next tick. It is skipped while _timerBusy is set.
@@ -827,8 +830,8 @@ namespace Drawing
                Invoke(new MethodInvoker(DisplayDrawStatus));
             else
                DisplayDrawStatus();
+            _timerBusy = false;
          }
-         _timerBusy = false;
       }
 
       #region IStylusAsyncPlugin Members
@@ -877,6 +880,7 @@ namespace Drawing
             catch // Prevent any errors
             {
             }
+            pen.Dispose();
          }
       }
 
@@ -920,6 +924,7 @@ namespace Drawing
          catch // Prevent any errors
          {
          }
+         brush.Dispose();
          // Cleared only after the touch-down point was checked, so that point still counts as a
          // stroke start.
          LineBroken[idx] = false;
@@ -969,7 +974,7 @@ namespace Drawing
       {
          var sid = data.Stylus.Id;       //Stylus ID
          int idx = IdLst.FindIndex(0, s => s == sid);  //finger(i)
-         if (idx<0 || idx > Fingers - 1) return;
+         if (idx<0) return;
          idx = IdxLst[idx];   //Pnt(i)
          // Removing by value keeps both lists aligned because each slot appears once.
          IdLst.Remove(sid);

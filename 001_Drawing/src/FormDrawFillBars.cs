@@ -481,7 +481,7 @@ namespace Drawing
                                 // just the new one. If the buffer is missing or drawing throws,
                                 // the error is swallowed and that slice is not painted.
                                 Graphics g = _BGfx?.Graphics;
-                                g.FillPolygon(new SolidBrush(Color.Cyan), d.AreaByPoints);
+                                g.FillPolygon(Brushes.Cyan, d.AreaByPoints);
                             }
                             catch { }
                         }
@@ -505,7 +505,7 @@ namespace Drawing
                         try
                         {
                             Graphics g = _BGfx?.Graphics;
-                            g.FillPolygon(new SolidBrush(Color.DarkOrange), d.AreaByPoints);
+                            g.FillPolygon(Brushes.DarkOrange, d.AreaByPoints);
                         }
                         catch { }
                     }
@@ -534,6 +534,7 @@ namespace Drawing
             {
                 components.Dispose();
             }
+            if (disposing) _BGfx?.Dispose();
             base.Dispose(disposing);
         }
 
@@ -667,11 +668,12 @@ namespace Drawing
                     // The image's top-left pixel becomes the form's BackColor, and the image is
                     // drawn unscaled at (0, 0). If the image cannot be loaded, BackColor turns
                     // black and the buffer is left as it was.
-                    using (Bitmap a = new Bitmap(Image.FromFile(BmpImage)))
+                    using (Image image = Image.FromFile(BmpImage))
+                    using (Bitmap a = new Bitmap(image))
                     {
                         this.BackColor = a.GetPixel(0, 0);
+                        g.DrawImage(image, 0, 0);
                     }
-                    g.DrawImage(Image.FromFile(BmpImage), 0, 0);
                 }
                 catch
                 {
@@ -679,7 +681,8 @@ namespace Drawing
                 }
             }
 
-            g.FillPolygon(new SolidBrush(color), area);
+            using (SolidBrush brush = new SolidBrush(color))
+                g.FillPolygon(brush, area);
         }
 
         private void DrawBkgnd()
@@ -711,11 +714,12 @@ namespace Drawing
             {
                 try
                 {
-                    using (Bitmap a = new Bitmap(Image.FromFile(BmpImage)))
+                    using (Image image = Image.FromFile(BmpImage))
+                    using (Bitmap a = new Bitmap(image))
                     {
                         BackColor = a.GetPixel(0, 0);
+                        g.DrawImage(image, 0, 0);
                     }
-                    g.DrawImage(Image.FromFile(BmpImage), 0, 0);
                 }
                 catch
                 {

@@ -392,8 +392,8 @@ namespace Drawing
                             {
                                 try
                                 {
-                                    Graphics g = Graphics.FromImage(_drawArea);
-                                    g.FillPolygon(new SolidBrush(Color.Cyan), slice.AreaByPoints);
+                                    using (Graphics g = Graphics.FromImage(_drawArea))
+                                        g.FillPolygon(Brushes.Cyan, slice.AreaByPoints);
                                     // Assigning the bitmap as BackgroundImage is what makes the
                                     // fill visible.
                                     this.BackgroundImage = _drawArea;
@@ -413,8 +413,8 @@ namespace Drawing
                             {
                                 try
                                 {
-                                    Graphics g = Graphics.FromImage(_drawArea);
-                                    g.FillPolygon(new SolidBrush(Color.Cyan), slice.AreaByPoints);
+                                    using (Graphics g = Graphics.FromImage(_drawArea))
+                                        g.FillPolygon(Brushes.Cyan, slice.AreaByPoints);
                                     this.BackgroundImage = _drawArea;
                                 }
                                 catch
@@ -552,8 +552,9 @@ namespace Drawing
 
         private void DrawPath(PointF[] area, Color color)
         {
-            Graphics g = Graphics.FromImage(_drawArea);
-            g.FillPolygon(new SolidBrush(color), area);
+            using (Graphics g = Graphics.FromImage(_drawArea))
+            using (SolidBrush brush = new SolidBrush(color))
+                g.FillPolygon(brush, area);
 
             this.BackgroundImage = _drawArea;
         }

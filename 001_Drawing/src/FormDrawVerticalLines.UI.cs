@@ -236,8 +236,8 @@ namespace Drawing
                 Bar4,
                 Bar5
             };
-            SolidBrush transGraphicsBrush = new SolidBrush(color);
-            _ThisGraphics.FillRectangles(transGraphicsBrush, aryBar);
+            using (SolidBrush transGraphicsBrush = new SolidBrush(color))
+                _ThisGraphics.FillRectangles(transGraphicsBrush, aryBar);
         }
 
         //佈置起終區
@@ -258,8 +258,8 @@ namespace Drawing
                 Area10,
                 Area11,
             };
-            SolidBrush transGraphicsBrush = new SolidBrush(color);
-            _ThisGraphics.FillRectangles(transGraphicsBrush, areaAry);
+            using (SolidBrush transGraphicsBrush = new SolidBrush(color))
+                _ThisGraphics.FillRectangles(transGraphicsBrush, areaAry);
         }
 
         private Color CheckReportPoint(int x, int y, int idx)

@@ -302,6 +302,7 @@ namespace Drawing
                 catch
                 {
                 }
+                pen_.Dispose();
             }
         }
 

@@ -62,6 +62,7 @@ namespace Drawing
             RefreshTimer = new Timer();
             RefreshTimer.Interval = 30;// refresh 30 ms = 33.3 hz
             RefreshTimer.Elapsed += this.RefreshTimer_Elapsed;
+            RefreshTimer.SynchronizingObject = this;
             RefreshTimer.AutoReset = true;
             RefreshTimer.Enabled = true;
 
@@ -232,11 +233,11 @@ namespace Drawing
                     int recX = c * this.Width / columnCount;
                     int recY = r * this.Height / rowCount;
 
-                    SolidBrush br = new SolidBrush(((r + c) % 2 == 0) ? Color.FromArgb(30, 30, 30) : Color.FromArgb(75, 75, 75));
-
-                    g.FillRectangle(br, recX, recY, rectWidth, rectHeight);
+                    using (SolidBrush br = new SolidBrush(((r + c) % 2 == 0) ? Color.FromArgb(30, 30, 30) : Color.FromArgb(75, 75, 75)))
+                        g.FillRectangle(br, recX, recY, rectWidth, rectHeight);
                 }
             }
+            g.Dispose();
 
             this.BackgroundImage = _BackgroundImg;
         }
@@ -254,9 +255,8 @@ namespace Drawing
                 int x = (int)Math.Round(report.NormalizedPosition.X * this.Width);
                 int y = (int)Math.Round(report.NormalizedPosition.Y * this.Height);
 
-                Brush brsh = new SolidBrush(ContrastColor(this.BackColor));
-
-                g.FillEllipse(brsh, x - radius, y - radius, radius * 2, radius * 2);
+                using (Brush brsh = new SolidBrush(ContrastColor(this.BackColor)))
+                    g.FillEllipse(brsh, x - radius, y - radius, radius * 2, radius * 2);
                 // Any report with the tip down passes the test, however many dots follow.
                 FreeDrawPass = true;
             }
@@ -277,8 +277,8 @@ namespace Drawing
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread every 30 ms. GraphicLock keeps WndProc from adding reports
-        /// while the list is drawn and cleared.
+        /// Runs every 30 ms on the form's thread (SynchronizingObject). GraphicLock keeps WndProc
+        /// from adding reports while the list is drawn and cleared.
         /// </summary>
         void RefreshTimer_Elapsed(object sender, ElapsedEventArgs e)
         {            

@@ -169,11 +169,10 @@ namespace Drawing
                                             if (report.NumTouches > _maxTouchCount)
                                                 _maxTouchCount = report.NumTouches;
 
-                                            // Pass needs the peak count to equal CheckFingers
-                                            // exactly. A peak that first goes above it, for
-                                            // example 4 when 3 are asked, never matches
-                                            // afterwards.
-                                            if (_maxTouchCount == CheckFingers)
+                                            // Pass needs the peak count to reach CheckFingers; a
+                                            // peak above it, for example 4 when 3 are asked,
+                                            // passes as well.
+                                            if (_maxTouchCount >= CheckFingers)
                                             {
                                                 RetMsg = "PASS";
                                                 lbTestInfo.Text = "Test has done, please remove your fingers";

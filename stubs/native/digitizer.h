@@ -4,8 +4,9 @@
  * driver; it has two HID interfaces, a touch screen and a pen, with these input reports:
  *
  * touch screen (page 0x0D, usage 0x04), report ID 1, 64 bytes:
- *   [0] report ID; 10 finger slots of 6 bytes from byte 1: tip switch (bit 0), contact
- *   identifier (8 bits), X (16 bits), Y (16 bits); scan time (16 bits) at 61; contact count at 63.
+ *   [0] report ID; 10 finger slots of 6 bytes from byte 1: tip switch (bit 0), confidence
+ *   (bit 1), contact identifier (8 bits), X (16 bits), Y (16 bits); scan time (16 bits) at 61;
+ *   contact count at 63.
  * pen (page 0x0D, usage 0x02), report ID 2, 8 bytes:
  *   [0] report ID; [1] tip, barrel, eraser, invert, in range (bits 0..4); X, Y and tip pressure
  *   (16 bits each) from byte 2.

@@ -117,6 +117,7 @@ static void describe(preparsed *pp, int iface)
             int at = TOUCH_SLOT(f);
             add_node(pp, 0x22, 0, 2);
             add(pp, 0x0D, 0x42, link, 1, at, 0, 1, 0, 1);
+            add(pp, 0x0D, 0x47, link, 1, at, 1, 1, 0, 1);
             add(pp, 0x0D, 0x51, link, 0, at + 1, 0, 8, 0, 255);
             add(pp, 0x01, 0x30, link, 0, at + 2, 0, 16, 0, LOGICAL_XY_MAX);
             add(pp, 0x01, 0x31, link, 0, at + 4, 0, 16, 0, LOGICAL_XY_MAX);

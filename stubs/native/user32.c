@@ -160,7 +160,7 @@ static void *replay(void *arg)
                     last_y[c] = y[c];
                 }
                 uint8_t *s = &report[TOUCH_SLOT(slot++)];
-                s[0] = c < n;
+                s[0] = (c < n) | 0x02; /* tip, confidence */
                 s[1] = (uint8_t)(c + 1);
                 put16(s + 2, logical(last_x[c], w));
                 put16(s + 4, logical(last_y[c], h));

@@ -39,6 +39,17 @@ namespace Drawing.Tests
         public void TouchStrokeAroundTheBorderPasses()
         {
             Assert.Equal("PASS", Run(Draw1, Script.Of(Script.Stroke("touch", C1, C2, C3, C4, C1)), "DwPattern=1", "EventType=2", "TimeLimit=10"));
+            // The top edge is lifted on the first point in the corner that completes it.
+            var liftedOnArrival = Script.Stroke("touch", C1, C2);
+            liftedOnArrival.RemoveRange(liftedOnArrival.Count - 3, 2);
+            var rest = Script.Of(liftedOnArrival, new[] { "wait 700" }, Script.Stroke("touch", C2, C3, C4, C1));
+            Assert.Equal("PASS", Run(Draw1, rest, "DwPattern=1", "EventType=2", "TimeLimit=10", "FailLimit=1"));
+
+            // Two fingers go around together; a third touches the first corner and leaves before
+            // them, which costs each of the two a chance.
+            var extraFinger = Script.Of(new[] { "touch 30,30 20,20 40,40", "touch 30,30 20,20 40,40", "touch 30,30 20,20" },
+                Script.Pair(new[] { C1, C2, C3, C4, C1 }, new[] { new Point(20, 20), new Point(1250, 20), new Point(1250, 770), new Point(20, 770), new Point(20, 20) }));
+            Assert.Equal("PASS (Fail Counts: 2)", Run(Draw1, extraFinger, "DwPattern=1", "EventType=2", "Fingers=2", "TimeLimit=10"));
         }
 
         [Fact]
@@ -97,6 +108,18 @@ namespace Drawing.Tests
         {
             var script = Script.Of(Script.Pair(new[] { S1, S4 }, new[] { S5, S6 }), Script.Pair(new[] { S7, S8 }, new[] { S9, SC }),
                 Script.Pair(new[] { S1, S9 }, new[] { S2, SA }), Script.Pair(new[] { S3, SB }, new[] { S4, SC }));
+            Assert.Equal("PASS", Run(Draw2, script, "TimeLimit=15"));
+
+            // The first pair is lifted on the first point in the corners that complete it.
+            var liftedOnArrival = Script.Pair(new[] { S1, S4 }, new[] { S5, S6 });
+            liftedOnArrival.RemoveRange(liftedOnArrival.Count - 3, 2);
+            script = Script.Of(liftedOnArrival, new[] { "wait 700" }, Script.Pair(new[] { S7, S8 }, new[] { S9, SC }),
+                Script.Pair(new[] { S1, S9 }, new[] { S2, SA }), Script.Pair(new[] { S3, SB }, new[] { S4, SC }));
+            Assert.Equal("PASS", Run(Draw2, script, "TimeLimit=15", "FailLimit=1"));
+
+            // A third finger touches the first corner and leaves before the other two.
+            script = Script.Of(new[] { "touch 40,40 50,50 60,60", "touch 40,40 50,50", "touch" }, Script.Pair(new[] { S1, S4 }, new[] { S5, S6 }),
+                Script.Pair(new[] { S7, S8 }, new[] { S9, SC }), Script.Pair(new[] { S1, S9 }, new[] { S2, SA }), Script.Pair(new[] { S3, SB }, new[] { S4, SC }));
             Assert.Equal("PASS", Run(Draw2, script, "TimeLimit=15"));
         }
 

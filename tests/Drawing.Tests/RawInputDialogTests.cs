@@ -177,10 +177,11 @@ namespace Drawing.Tests
         }
 
         [Fact]
-        public void FingerCountPassesOnlyWithTheAskedNumber()
+        public void FingerCountPassesOnceTheAskedNumberIsReached()
         {
             List<string> three = Script.Of(new[] { "touch 100,300 300,300 500,300", "touch 110,310 310,310 510,310", "touch" });
             Assert.Equal("PASS", Station.Run(_x.Display, three, "FormNumberOfSupportFingersTest", "CheckFingers=3", "TimeLimit=5"));
+            Assert.Equal("PASS", Station.Run(_x.Display, three, "FormNumberOfSupportFingersTest", "CheckFingers=2", "TimeLimit=5"));
             Assert.Equal("FAIL (Time is up.)", Station.Run(_x.Display, three, "FormNumberOfSupportFingersTest", "CheckFingers=4", "TimeLimit=3"));
         }
 

@@ -109,7 +109,7 @@ namespace Drawing.Device
         
         /// <summary>
         /// The default access differs from Open's default; a device that opens but is not a Touch
-        /// interface is not closed here before NullDevice is returned.
+        /// interface is closed before NullDevice is returned.
         /// </summary>
         public static SolroviaDevice OpenDevice(HidDeviceInfo dev_path, UInt32 access = 0x02000000)
         {
@@ -118,6 +118,7 @@ namespace Drawing.Device
             {
                 if (device.Device.InterfaceType == DeviceInterfaceType.Touch)
                     return device;
+                device.Close();
             }
 
             return NullDevice;

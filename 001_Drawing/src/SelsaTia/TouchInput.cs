@@ -164,19 +164,18 @@ namespace Drawing.SelsaTia
             report.ScanTime = (ushort)scantime;
             for (int i = 0; i < target_device.NumTouchesPerReport; i++)
             {
-                ushort usage = 0;
-                // Only one usage is requested, so when the tip is set but another usage comes
-                // first, the contact is read as not touching.
-                UInt32 num_usages = 1;
+                // Room for the contact's other set buttons (in range, confidence) beside the tip.
+                ushort[] usages = new ushort[8];
+                UInt32 num_usages = (UInt32)usages.Length;
                 // Status = Tip Switch (0x42)
                 uint status = 0;
                 if (HidP_GetUsages(HIDP_REPORT_TYPE.Input,
                     UsagePage.Digitizer, target_device.TouchLinkColNode[i],
-                    ref usage, ref num_usages,
+                    usages, ref num_usages,
                     target_device.PreparsedData,
                     input_raw_data, (uint)report_size) == HIDP_STATUS.SUCCESS)
                 {
-                    if (usage == (ushort)DigitizerUsage.Tip)
+                    if (Array.IndexOf(usages, (ushort)DigitizerUsage.Tip, 0, (int)num_usages) >= 0)
                     {
                         status = 1;
                     }
