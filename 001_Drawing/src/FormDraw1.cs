@@ -312,6 +312,7 @@ namespace Drawing
             {
                 components.Dispose();
             }
+            if (disposing) BGfx?.Dispose();
             base.Dispose(disposing);
         }
 
@@ -557,9 +558,10 @@ namespace Drawing
                 //Image background
                 try
                 {
-                    _ThisGraphics.DrawImage(Image.FromFile(BmpImage), 0, 0);
-                    using (Bitmap bmp = new Bitmap(Image.FromFile(BmpImage)))
+                    using (Image image = Image.FromFile(BmpImage))
+                    using (Bitmap bmp = new Bitmap(image))
                     {
+                        _ThisGraphics.DrawImage(image, 0, 0);
                         // The top-left pixel becomes BackColor, so ContrastColor picks frame lines
                         // that show against the image.
                         this.BackColor = bmp.GetPixel(0, 0);
@@ -576,12 +578,16 @@ namespace Drawing
                 //White background
                 if (GridBkgnd)
                 {
+                    // The grid is drawn once; the repaint that shows it runs this again without a
+                    // further Refresh.
                     if (_needDrawBackImag)
+                    {
                         DrawGrid();
+                        this.BackgroundImage = _BackgroundImg;
+                        this.Refresh();
+                    }
 
                     BGfx?.Graphics.DrawImage(_BackgroundImg, 0, 0);
-                    this.BackgroundImage = _BackgroundImg;
-                    this.Refresh();
                 }
                 else
                 {
@@ -648,11 +654,12 @@ namespace Drawing
                 {
                     int gX = grdIdx * this.Width / col;
                     int gY = grdIdy * this.Height / row;
-                    SolidBrush sd = new SolidBrush((grdIdx + grdIdy) % 2 == 0 ? Color.FromArgb(30, 30, 30) : Color.FromArgb(75, 75, 75));
-                    g.FillRectangle(sd, gX, gY, w, h);
+                    using (SolidBrush sd = new SolidBrush((grdIdx + grdIdy) % 2 == 0 ? Color.FromArgb(30, 30, 30) : Color.FromArgb(75, 75, 75)))
+                        g.FillRectangle(sd, gX, gY, w, h);
                 }
             }
-            _needDrawBackImag = true;
+            g.Dispose();
+            _needDrawBackImag = false;
         }
 
         void SetCoordinate()
@@ -707,8 +714,8 @@ namespace Drawing
         void DrawRectanglePath(Color color)
         {
             Rectangle[] areaPath = { AreaU, AreaD, AreaL, AreaR };
-            SolidBrush BkgndBrush = new SolidBrush(color);
-            _ThisGraphics.FillRectangles(BkgndBrush, areaPath);
+            using (SolidBrush BkgndBrush = new SolidBrush(color))
+                _ThisGraphics.FillRectangles(BkgndBrush, areaPath);
         }
 
         void DrawRectangleFrame(Color color)
@@ -724,10 +731,11 @@ namespace Drawing
 
         void DrawDiagonalPath(Color color)
         {
-            SolidBrush PathBrush = new SolidBrush(color);
-
-            _ThisGraphics.FillPolygon(PathBrush, SlashBack);
-            _ThisGraphics.FillPolygon(PathBrush, Slash);
+            using (SolidBrush PathBrush = new SolidBrush(color))
+            {
+                _ThisGraphics.FillPolygon(PathBrush, SlashBack);
+                _ThisGraphics.FillPolygon(PathBrush, Slash);
+            }
         }
 
         void DrawDiagonalFrame(Color color)
@@ -744,8 +752,8 @@ namespace Drawing
         void DrawCornerPath(Color color)
         {
             Rectangle[] areaC = { Area1, Area2, Area3, Area4 };
-            SolidBrush CornerBrush = new SolidBrush(color);
-            _ThisGraphics.FillRectangles(CornerBrush, areaC);
+            using (SolidBrush CornerBrush = new SolidBrush(color))
+                _ThisGraphics.FillRectangles(CornerBrush, areaC);
         }
 
         void DrawCornerFrame(Color color)
@@ -824,6 +832,8 @@ namespace Drawing
                 default:
                     break;
             }
+            PathBrush.Dispose();
+            CornerBrush.Dispose();
         }
 
         Color CheckReportPoint(int x, int y, int idx)
@@ -1161,6 +1171,7 @@ namespace Drawing
                             _ThisGraphics.DrawLine(drawPen, oldPoint.X, oldPoint.Y, Pnt1[idx].X, Pnt1[idx].Y);
                         }
                         catch { continue; }
+                        finally { drawPen.Dispose(); }
                     }
                 }
             }
@@ -1194,6 +1205,7 @@ namespace Drawing
                             BGfx?.Graphics.DrawLine(drawPen, oldPoint.X, oldPoint.Y, Pnt1[intId].X, Pnt1[intId].Y);
                         }
                         catch { continue; }
+                        finally { drawPen.Dispose(); }
                         break;
                     default:
                         break;
@@ -1372,6 +1384,7 @@ namespace Drawing
                         _ThisGraphics.FillEllipse(drawBrush, Pnt1[idx].X - 4, Pnt1[idx].Y - 4, 8, 8);
                     }
                     catch { }
+                    drawBrush.Dispose();
                     // Cleared only after the first point is scored, so that point still sees the
                     // stroke as broken.
                     LineBroken[idx] = false;

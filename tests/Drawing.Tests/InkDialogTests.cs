@@ -39,6 +39,7 @@ namespace Drawing.Tests
         public void TouchStrokeAroundTheBorderPasses()
         {
             Assert.Equal("PASS", Run(Draw1, Script.Of(Script.Stroke("touch", C1, C2, C3, C4, C1)), "DwPattern=1", "EventType=2", "TimeLimit=10"));
+            Assert.Equal("PASS", Run(Draw1, Script.Of(Script.Stroke("touch", C1, C2, C3, C4, C1)), "DwPattern=1", "EventType=2", "TimeLimit=10", "GridBkgnd=true"));
             // The top edge is lifted on the first point in the corner that completes it.
             var liftedOnArrival = Script.Stroke("touch", C1, C2);
             liftedOnArrival.RemoveRange(liftedOnArrival.Count - 3, 2);
