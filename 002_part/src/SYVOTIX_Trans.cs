@@ -103,6 +103,8 @@ public class SYVOTIX_Trans
         // line, not only at the start.
         string data = str.Aggregate("", (init, s) => init + "," + s).TrimStart(',');
         String cmd = str[0];
+        // The seventh field holds the ON/OFF, result or event value; a shorter line has none.
+        string value = str.Length > 6 ? str[6] : "";
         DispMsg = cmd + " Command";
         Ack = "0";
         switch (cmd)
@@ -194,7 +196,7 @@ public class SYVOTIX_Trans
                 // ICTPONOFF,S,,
                 if (data.Contains(cmd + ",S,,"))
                 {
-                    if ((str.Length > 6 ? str[6] : "") == "ON")
+                    if (value == "ON")
                     {
                         DispMsg = "Server REQ ON";
 
@@ -205,7 +207,7 @@ public class SYVOTIX_Trans
                         else
                             Ack = "1"; // NG
                     }
-                    else if ((str.Length > 6 ? str[6] : "") == "OFF")
+                    else if (value == "OFF")
                     {
                         DispMsg = "Server REQ OFF";
                         // OFF is always accepted and acked "0"; it only raises the reset flag for
@@ -250,7 +252,7 @@ public class SYVOTIX_Trans
                     switch (cmd)
                     {
                         case SYVOTIX_Proto.ICTPRTR:
-                            switch (str.Length > 6 ? str[6] : "")
+                            switch (value)
                             {
                                 case "0": DispMsg = "Test PASS"; break;       // ICT_RES_OK
                                 case "1": DispMsg = "Test FAIL"; break;       // ICT_RES_NG
@@ -261,7 +263,7 @@ public class SYVOTIX_Trans
                             }
                             break;
                         case SYVOTIX_Proto.ICTPRONOFF:
-                            switch (str.Length > 6 ? str[6] : "")
+                            switch (value)
                             {
                                 case "ON": DispMsg = "Run Start"; break;        // ICT_RUN_START
                                 case "OFF": DispMsg = "Run End"; break;         // ICT_RUN_END
@@ -269,7 +271,7 @@ public class SYVOTIX_Trans
                             }
                             break;
                         case SYVOTIX_Proto.ICTPEVENT:
-                            switch (str.Length > 6 ? str[6] : "")
+                            switch (value)
                             {
                                 case "0": DispMsg = "Sync Start"; break;          // ICT_EVENT_SYNC
                                 case "1": DispMsg = "Sync End"; break;            // ICT_EVENT_SYNC_END
@@ -308,7 +310,7 @@ public class SYVOTIX_Trans
                 // ICTPEVENTON,S,,
                 if (data.Contains(cmd + ",S,,,"))
                 {
-                    switch (str.Length > 6 ? str[6] : "")
+                    switch (value)
                     {
                         case "0": DispMsg = "Event Start"; break;          // ICT_EVENT_ON_OK
                         case "1": DispMsg = "Event NG"; break;            // ICT_EVENT_ON_NG
