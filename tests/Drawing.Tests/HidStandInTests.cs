@@ -10,7 +10,7 @@ using Xunit;
 namespace Drawing.Tests
 {
     /// <summary>
-    /// The device layer of 001_Drawing/src on the stand-in digitizer's two HID interfaces.
+    /// The device layer (WindowsUsb, Device) on the stand-in digitizer's two HID interfaces.
     /// </summary>
     public class HidStandInTests
     {
