@@ -196,9 +196,9 @@ namespace Drawing
         {
             string errMsg;
             bool ok;
-            if (args[1] == "query") ok = EzFpt.Query(args[2], args[3], args[4], args[5], args[6], out errMsg);
-            else if (args[1] == "upload") ok = EzFpt.UploadReq(args[2], args[3], args[4], args[5], out errMsg);
-            else ok = EzFpt.DownloadReq(args[2], args[3], args[4], args[5], out errMsg);
+            if (args[1] == "query") ok = EzFtp.Query(args[2], args[3], args[4], args[5], args[6], out errMsg);
+            else if (args[1] == "upload") ok = EzFtp.UploadReq(args[2], args[3], args[4], args[5], out errMsg);
+            else ok = EzFtp.DownloadReq(args[2], args[3], args[4], args[5], out errMsg);
             Console.WriteLine(ok ? "OK" : errMsg ?? "FTP Download Not Completed !");
             return ok ? 0 : 1;
         }

@@ -193,7 +193,7 @@ namespace Drawing.Tests
         public void DownloadFromANonServerFailsAtTheRequest()
         {
             string errMsg;
-            Assert.False(EzFpt.DownloadReq("", "", "ftp://127.0.0.1:9/none.bin", Path.GetTempFileName(), out errMsg));
+            Assert.False(EzFtp.DownloadReq("", "", "ftp://127.0.0.1:9/none.bin", Path.GetTempFileName(), out errMsg));
             Assert.Equal("FTP Download Request Error !", errMsg);
 
             // A server that answers the size request and is gone before the download request.
@@ -213,7 +213,7 @@ namespace Drawing.Tests
                 }
             });
             string local = Path.Combine(Path.GetTempPath(), "ftpdl-" + Guid.NewGuid().ToString("N"));
-            Assert.False(EzFpt.DownloadReq("", "", "ftp://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/panel.bin", local, out errMsg));
+            Assert.False(EzFtp.DownloadReq("", "", "ftp://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/panel.bin", local, out errMsg));
             Assert.Equal("FTP Download Request Error !", errMsg);
             Assert.False(File.Exists(local));
         }
@@ -229,8 +229,8 @@ namespace Drawing.Tests
                 string errMsg;
                 try
                 {
-                    Assert.True(EzFpt.Query("anonymous", "x", "127.0.0.1", port.ToString(), "/", out errMsg, 5000, 5000));
-                    Assert.False(EzFpt.Query("anonymous", "x", "127.0.0.1", port.ToString(), "/missing", out errMsg, 5000, 5000));
+                    Assert.True(EzFtp.Query("anonymous", "x", "127.0.0.1", port.ToString(), "/", out errMsg, 5000, 5000));
+                    Assert.False(EzFtp.Query("anonymous", "x", "127.0.0.1", port.ToString(), "/missing", out errMsg, 5000, 5000));
                     Assert.Equal("FTP Query Error !", errMsg);
                 }
                 finally

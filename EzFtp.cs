@@ -6,7 +6,7 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Threading;
 
-internal static class EzFpt
+internal static class EzFtp
 {
     /// <summary>
     /// Returns true only for a Success reply within timeout milliseconds. IPAddress.Parse throws on
