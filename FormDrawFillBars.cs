@@ -29,7 +29,7 @@ namespace Drawing
 
         const int PATTERN_RECTANGLE = 0;
         const int PATTERN_SLASH = 1;
-        const int PATTERN_RECTANGLE_SLISH = 2;
+        const int PATTERN_RECTANGLE_SLASH = 2;
 
         const int WM_INPUT = 0x00FF;
         const int WM_UPDATEUISTATE = 0x0128;
@@ -65,7 +65,7 @@ namespace Drawing
         public bool TransparentPath = false;
 
         private System.Diagnostics.Stopwatch TimeStart = new System.Diagnostics.Stopwatch();
-        private System.Diagnostics.Stopwatch _reportComimgTime = new System.Diagnostics.Stopwatch();
+        private System.Diagnostics.Stopwatch _reportComingTime = new System.Diagnostics.Stopwatch();
 
         private System.Drawing.Point[] PntRaw1 = null;
         private System.Drawing.Point[] Pnt1 = null;
@@ -152,7 +152,7 @@ namespace Drawing
                 case PATTERN_SLASH:
                     Areas = new BaseAreaWithSlices[2];
                     break;
-                case PATTERN_RECTANGLE_SLISH:
+                case PATTERN_RECTANGLE_SLASH:
                     Areas = new BaseAreaWithSlices[6];
                     break;
             }
@@ -306,7 +306,7 @@ namespace Drawing
                         }
                         // The stage check runs once per WM_INPUT message, after every report in it
                         // has been applied.
-                        FillBarAdvancedCondtion();
+                        FillBarAdvancedCondition();
                     }
                     else if (RMessage.RawInputReport[0] == (byte)CommonReportId.Stylus)
                     {
@@ -339,7 +339,7 @@ namespace Drawing
 
                             DrawPenArea(r);
                         }
-                        FillBarAdvancedCondtion();
+                        FillBarAdvancedCondition();
                     }
                 } 
             }
@@ -368,7 +368,7 @@ namespace Drawing
         /// PASS and _testComplete, and the next timer tick closes the form. _testComplete keeps
         /// PASS from being set twice.
         /// </summary>
-        private void FillBarAdvancedCondtion()
+        private void FillBarAdvancedCondition()
         {
             if(Areas[_stage].AreaComplete())
             {
@@ -907,7 +907,7 @@ namespace Drawing
                 case PATTERN_SLASH:
                     SetCrossArea();
                     break;
-                case PATTERN_RECTANGLE_SLISH:
+                case PATTERN_RECTANGLE_SLASH:
                     SetRectangleAndCrossArea();
                     break;
                 default:

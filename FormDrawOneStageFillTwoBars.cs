@@ -56,7 +56,7 @@ namespace Drawing
 
         // This test must complete within TimeLimit seconds.
         private Stopwatch TimeStart = new Stopwatch();
-        private Stopwatch _reportComimgTime = new Stopwatch();
+        private Stopwatch _reportComingTime = new Stopwatch();
 
         private DeviceManager device_manager = new DeviceManager();
         private SolroviaDevice _device =  null;

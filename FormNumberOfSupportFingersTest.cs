@@ -35,7 +35,7 @@ namespace Drawing
        
         Graphics _graphics;
         Stopwatch TimeStart = new Stopwatch();//Time Count
-        private Stopwatch _reportComimgTime = new Stopwatch();
+        private Stopwatch _reportComingTime = new Stopwatch();
 
         private bool _closeForm;
         private bool _timerBusy;

@@ -130,17 +130,17 @@ namespace Drawing
             }
 
             // Returns true only when every slice is filled.
-            bool barComplited = true;
+            bool barCompleted = true;
             foreach (var value in Slices)
             {
                 if (!value.Filled)
                 {
-                    barComplited = false;
+                    barCompleted = false;
                     break;
                 }
             }
 
-            return barComplited;
+            return barCompleted;
         }
 
         /// <summary>

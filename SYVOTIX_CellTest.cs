@@ -199,7 +199,7 @@ public static class SYVOTIX_CellTest
     public static State CurrentState { get; set; }
 
     //Cell test results
-    public static List<CellTestResult> CellTestReusltList;
+    public static List<CellTestResult> CellTestResultList;
 
     public static CellTestResult FinalTestResult;
 
@@ -247,7 +247,7 @@ public static class SYVOTIX_CellTest
     static SYVOTIX_CellTest()
     {
         CurrentState = State.None;
-        CellTestReusltList = new List<CellTestResult>();
+        CellTestResultList = new List<CellTestResult>();
     }
 
     public static byte[] GetAckInByteArray(byte[] data)
@@ -477,16 +477,16 @@ public static class SYVOTIX_CellTest
     /// </summary>
     public static void ParseTestResult()
     {
-        if (CellTestReusltList.Count == 0)
+        if (CellTestResultList.Count == 0)
         {
             CellTestResult tempResult = new CellTestResult();
             tempResult.OpenResult = ParseOpenTestResult();
             tempResult.ShortResult = ParseShortTestResult();
-            CellTestReusltList.Add(tempResult);
+            CellTestResultList.Add(tempResult);
 
-            if (CellTestReusltList[0].TotalDefectCount == 0)
+            if (CellTestResultList[0].TotalDefectCount == 0)
             {
-                FinalTestResult = CellTestReusltList[0];
+                FinalTestResult = CellTestResultList[0];
 
                 CellTestDefectLog tempLog = new CellTestDefectLog();
                 tempLog.OPDefectCount = FinalTestResult.OpenResult.DefectCount;
@@ -522,7 +522,7 @@ public static class SYVOTIX_CellTest
             CellTestResult tempResult = new CellTestResult();
             tempResult.OpenResult = ParseOpenTestResult();
             tempResult.ShortResult = ParseShortTestResult();
-            CellTestReusltList.Add(tempResult);
+            CellTestResultList.Add(tempResult);
 
             // The defect lists are intersected before the history filter runs.
             // JudgeFakeDefectByEarlyResults reloads the history, so the current panel is not in it
@@ -702,10 +702,10 @@ public static class SYVOTIX_CellTest
         // Keeps a point from the second test only if the same coordinates also appear in the first
         // test. Repeated coordinates in the second test are kept once for each time they appear
         // there.
-        foreach(Point second in CellTestReusltList[1].OpenResult.DefectPointList)
+        foreach(Point second in CellTestResultList[1].OpenResult.DefectPointList)
         {
             bool isDefectExist = false;
-            foreach (Point first in CellTestReusltList[0].OpenResult.DefectPointList)
+            foreach (Point first in CellTestResultList[0].OpenResult.DefectPointList)
             {
                 if (second.X == first.X && second.Y == first.Y)
                 {
@@ -729,10 +729,10 @@ public static class SYVOTIX_CellTest
     {
         ShortTestResult result = new ShortTestResult();
 
-        foreach (Point second in CellTestReusltList[1].ShortResult.DefectPointList)
+        foreach (Point second in CellTestResultList[1].ShortResult.DefectPointList)
         {
             bool isDefectExist = false;
-            foreach (Point first in CellTestReusltList[0].ShortResult.DefectPointList)
+            foreach (Point first in CellTestResultList[0].ShortResult.DefectPointList)
             {
                 if (second.X == first.X && second.Y == first.Y)
                 {
@@ -970,7 +970,7 @@ public static class SYVOTIX_CellTest
 
     public static void ClearCellTestResultList()
     {
-        CellTestReusltList.Clear();
+        CellTestResultList.Clear();
     }
 
 
@@ -1930,7 +1930,7 @@ public static class SYVOTIX_CellTest
         private const int ADDRESSY_LEN = 5;
         private const int SIZEL_LEN = 10;
         private const int SIZEW_LEN = 10;
-        private const int PTRRERN_LEN = 10;
+        private const int PATTERN_LEN = 10;
 
         #endregion
 
@@ -1944,7 +1944,7 @@ public static class SYVOTIX_CellTest
         public string AddressY { get; set; }
         public string SizeL { get; set; }
         public string SizeW { get; set; }
-        public string Ptrrern { get; set; }
+        public string Pattern { get; set; }
 
         #endregion
         public DefectReport()
@@ -1955,7 +1955,7 @@ public static class SYVOTIX_CellTest
             AddressY = string.Empty;
             SizeL = string.Empty;
             SizeW = string.Empty;
-            Ptrrern = string.Empty;            
+            Pattern = string.Empty;            
         }
 
         /// <summary>
@@ -1964,7 +1964,7 @@ public static class SYVOTIX_CellTest
         /// <returns></returns>
         public byte[] GetContentInByteArray()
         {
-            // Command format: < DefectNo(5), DefectCode(10), AddressX(5), AddressY(5), SizeL(10), SizeW(10), Ptrrern(10) >
+            // Command format: < DefectNo(5), DefectCode(10), AddressX(5), AddressY(5), SizeL(10), SizeW(10), Pattern(10) >
             StringBuilder sb = new StringBuilder();
             sb.Append(DefectNo);
             if (DefectNo.Length < DEFECTNO_LEN)
@@ -1996,10 +1996,10 @@ public static class SYVOTIX_CellTest
             {
                 ICCellTestCommand.FillCapacityWithChar(sb, SIZEW_LEN - SizeW.Length, ' ');
             }
-            sb.Append(Ptrrern);
-            if (Ptrrern.Length < PTRRERN_LEN)
+            sb.Append(Pattern);
+            if (Pattern.Length < PATTERN_LEN)
             {
-                ICCellTestCommand.FillCapacityWithChar(sb, PTRRERN_LEN - Ptrrern.Length, ' ');
+                ICCellTestCommand.FillCapacityWithChar(sb, PATTERN_LEN - Pattern.Length, ' ');
             }
 
 
@@ -2012,7 +2012,7 @@ public static class SYVOTIX_CellTest
         /// <returns></returns>
         public string GetContentInString()
         {
-            // Command format: < DefectNo(5), DefectCode(10), AddressX(5), AddressY(5), SizeL(10), SizeW(10), Ptrrern(10) >
+            // Command format: < DefectNo(5), DefectCode(10), AddressX(5), AddressY(5), SizeL(10), SizeW(10), Pattern(10) >
             StringBuilder sb = new StringBuilder();
             sb.Append(DefectNo);
             if (DefectNo.Length < DEFECTNO_LEN)
@@ -2044,10 +2044,10 @@ public static class SYVOTIX_CellTest
             {
                 ICCellTestCommand.FillCapacityWithChar(sb, SIZEW_LEN - SizeW.Length, ' ');
             }
-            sb.Append(Ptrrern);
-            if (Ptrrern.Length < PTRRERN_LEN)
+            sb.Append(Pattern);
+            if (Pattern.Length < PATTERN_LEN)
             {
-                ICCellTestCommand.FillCapacityWithChar(sb, PTRRERN_LEN - Ptrrern.Length, ' ');
+                ICCellTestCommand.FillCapacityWithChar(sb, PATTERN_LEN - Pattern.Length, ' ');
             }
 
 
@@ -2076,8 +2076,8 @@ public static class SYVOTIX_CellTest
                 index += SIZEL_LEN;
                 this.SizeW = Encoding.UTF8.GetString(data, index, SIZEW_LEN);
                 index += SIZEW_LEN;
-                this.Ptrrern = Encoding.UTF8.GetString(data, index, PTRRERN_LEN);
-                index += PTRRERN_LEN;
+                this.Pattern = Encoding.UTF8.GetString(data, index, PATTERN_LEN);
+                index += PATTERN_LEN;
 
                 return true;
             }
@@ -2095,7 +2095,7 @@ public static class SYVOTIX_CellTest
         public static int GetDefectReportLength()
         {
             // Always 55, and used as the stride between defect records.
-            return DEFECTNO_LEN + DEFECTCODE_LEN + ADDRESSX_LEN + ADDRESSY_LEN + SIZEL_LEN + SIZEW_LEN + PTRRERN_LEN;
+            return DEFECTNO_LEN + DEFECTCODE_LEN + ADDRESSX_LEN + ADDRESSY_LEN + SIZEL_LEN + SIZEW_LEN + PATTERN_LEN;
         }
 
     }

@@ -27,7 +27,7 @@ public class SYVOTIX_Trans
     internal bool MainFormRdy = false;
     internal bool MainFormRun = false;
     internal bool MainFormRst = false;
-    internal bool MainFromClose = false;
+    internal bool MainFormClose = false;
     /// <summary>
     /// Reset to "0" at the start of every message. Only a refused ICTPONOFF ON sets it to "1", so
     /// an NG never carries into the next reply.

@@ -66,13 +66,13 @@ namespace Drawing
             // (10,2).
             float xOffsetPoint1 = (Area[1].X - Area[0].X) / (float)Slices.Length;
             float yOffsetPoint1 = (Area[1].Y - Area[0].Y) / (float)Slices.Length;
-            float xOffsetPint4 = (Area[2].X - Area[3].X) / (float)Slices.Length;
+            float xOffsetPoint4 = (Area[2].X - Area[3].X) / (float)Slices.Length;
             float yOffsetPoint4 = (Area[2].Y - Area[3].Y) / (float)Slices.Length;
 
             for (int i = 0; i < Slices.Length; i++)
             {
                 point1 = new PointF(beforePoint1.X + xOffsetPoint1, beforePoint1.Y + yOffsetPoint1);
-                point4 = new PointF(beforePoint4.X + xOffsetPint4, beforePoint4.Y + yOffsetPoint4);
+                point4 = new PointF(beforePoint4.X + xOffsetPoint4, beforePoint4.Y + yOffsetPoint4);
 
                 // Corner order matches the parent: the previous top point, the new top point, the
                 // new bottom point, the previous bottom point.
@@ -99,12 +99,12 @@ namespace Drawing
             // come out the same as in the BackSlash case.
             float xOffsetPoint1 = (Area[0].X - Area[1].X) / (float)Slices.Length;
             float yOffsetPoint1 = (Area[1].Y - Area[0].Y) / (float)Slices.Length;
-            float xOffsetPint4 = (Area[3].X - Area[2].X) / (float)Slices.Length;
+            float xOffsetPoint4 = (Area[3].X - Area[2].X) / (float)Slices.Length;
             float yOffsetPoint4 = (Area[2].Y - Area[3].Y) / (float)Slices.Length;
             for (int i = 0; i < Slices.Length; i++)
             {
                 point1 = new PointF(beforePoint1.X - xOffsetPoint1, beforePoint1.Y + yOffsetPoint1);
-                point4 = new PointF(beforePoint4.X - xOffsetPint4, beforePoint4.Y + yOffsetPoint4);
+                point4 = new PointF(beforePoint4.X - xOffsetPoint4, beforePoint4.Y + yOffsetPoint4);
 
                 PointF[] area = { beforePoint1, point1, point4, beforePoint4 };
                 Slices[i] = new SlashSliceArea(area);
@@ -144,18 +144,18 @@ namespace Drawing
                 throw new Exception("Slices are null");
             }
 
-            bool barComplited = true;
+            bool barCompleted = true;
             // Stops at the first unfilled slice.
             foreach (var value in Slices)
             {
                 if (!value.Filled)
                 {
-                    barComplited = false;
+                    barCompleted = false;
                     break;
                 }
             }
 
-            return barComplited;
+            return barCompleted;
         }
 
         /// <summary>
