@@ -145,12 +145,12 @@ namespace Drawing
             // These convert touch-panel point units to display pixels, rounding up. For example,
             // PathWid 100, Height 1080 and TpHeight 4096 give 100 * 1080 / 4096 = 26.37, so 27.
             // TpWidth and TpHeight must be nonzero.
-            DwPathHei = (int)Math.Ceiling((float)PathWid * (float)(this.Height) / (float)(TpHeight));
-            DwPathWid = (int)Math.Ceiling((float)PathWid * (float)(this.Width) / (float)(TpWidth));
-            DwFrameHei = (int)Math.Ceiling((float)FrameWid * (float)(this.Height) / (float)(TpHeight));
-            DwFrameWid = (int)Math.Ceiling((float)FrameWid * (float)(this.Width) / (float)(TpWidth));
-            DwFingersIntW = (int)Math.Ceiling((float)FingersInt * (float)(this.Width) / (float)(TpWidth));
-            DwFingersIntH = (int)Math.Ceiling((float)FingersInt * (float)(this.Height) / (float)(TpHeight));
+            DwPathHei = (int)Math.Ceiling((float)PathWid * this.Height / TpHeight);
+            DwPathWid = (int)Math.Ceiling((float)PathWid * this.Width / TpWidth);
+            DwFrameHei = (int)Math.Ceiling((float)FrameWid * this.Height / TpHeight);
+            DwFrameWid = (int)Math.Ceiling((float)FrameWid * this.Width / TpWidth);
+            DwFingersIntW = (int)Math.Ceiling((float)FingersInt * this.Width / TpWidth);
+            DwFingersIntH = (int)Math.Ceiling((float)FingersInt * this.Height / TpHeight);
 
             // The order matters. SetCoordinate needs the Dw* sizes above, and SetDrawArea needs
             // the coordinates.

@@ -130,11 +130,11 @@ namespace Drawing
             // Converts panel units to form pixels, rounded up. Example: 100 units on a 1920 px
             // wide form with TpWidth 4096 gives 46.875, so 47. Start/end areas share the path
             // width.
-            _intervalOfEachFingerW = (int)(Math.Ceiling((float)FingerIntervalW * (float)Width / TpWidth));
-            _middleSpaceW = (int)(Math.Ceiling((float)MiddleSpaceW * (float)Width / TpWidth));
-            _testStartEndAreaW = _testPathW = (int)(Math.Ceiling((float)PathW * (float)Width / TpWidth));
-            _testStartEndAreaH = (int)(Math.Ceiling((float)StartEndAreaH * (float)Height / TpHeight));
-            _testPathH = (int)(Math.Ceiling((float)PathH * (float)Height / TpHeight));
+            _intervalOfEachFingerW = (int)(Math.Ceiling((float)FingerIntervalW * Width / TpWidth));
+            _middleSpaceW = (int)(Math.Ceiling((float)MiddleSpaceW * Width / TpWidth));
+            _testStartEndAreaW = _testPathW = (int)(Math.Ceiling((float)PathW * Width / TpWidth));
+            _testStartEndAreaH = (int)(Math.Ceiling((float)StartEndAreaH * Height / TpHeight));
+            _testPathH = (int)(Math.Ceiling((float)PathH * Height / TpHeight));
 
             // Coordinates come first, then the rectangles built from them. The histories below
             // keep references to the start and end arrays, so they must follow SetArea.

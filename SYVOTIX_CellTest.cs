@@ -62,13 +62,13 @@ public static class SYVOTIX_CellTest
             {
                 // A non-pass input with fewer than three ':' fields, or an entry with non-numeric
                 // parts, throws here. The exception is not caught in this class.
-                string str1 = Input.Split(':')[2];
-                string[] strArray = str1.Split(',');
-                foreach (string str2 in strArray)
+                string defectField = Input.Split(':')[2];
+                string[] entries = defectField.Split(',');
+                foreach (string entry in entries)
                 {
-                    string[] strArray1 = str2.Replace("[", "").Replace("]", "").Trim().Split(';');
-                    Int32 x = Convert.ToInt32(strArray1[1]);
-                    Int32 y = Convert.ToInt32(strArray1[0]);
+                    string[] numbers = entry.Replace("[", "").Replace("]", "").Trim().Split(';');
+                    Int32 x = Convert.ToInt32(numbers[1]);
+                    Int32 y = Convert.ToInt32(numbers[0]);
 
                     Point point = new Point(x, y);
                     DefectPointList.Add(point);
@@ -157,16 +157,16 @@ public static class SYVOTIX_CellTest
             {
                 // Short defects are in the second ':'-separated field. Here the first number is X
                 // and the second is Y, the reverse of the open result order.
-                string str1 = Input.Split(':')[1];
-                string[] strArray = str1.Split(',');
-                foreach (string str2 in strArray)
+                string defectField = Input.Split(':')[1];
+                string[] entries = defectField.Split(',');
+                foreach (string entry in entries)
                 {
                     // ']' is replaced by ';', so each entry splits into three parts, and the third
                     // part is empty and ignored. For example, "[5;8]" becomes "5;8;" and gives the
                     // point (5,8).
-                    string[] strArray1 = str2.Replace("[", "").Replace("]", ";").Trim().Split(';');
-                    Int32 x = Convert.ToInt32(strArray1[0]);
-                    Int32 y = Convert.ToInt32(strArray1[1]);
+                    string[] numbers = entry.Replace("[", "").Replace("]", ";").Trim().Split(';');
+                    Int32 x = Convert.ToInt32(numbers[0]);
+                    Int32 y = Convert.ToInt32(numbers[1]);
 
                     Point point = new Point(x, y);
                     DefectPointList.Add(point);
@@ -2301,7 +2301,7 @@ public static class SYVOTIX_CellTest
                 PANELID_LEN + CSTSEQ_LEN + SLOT_LEN + GRADE_LEN + JUDGE_LEN;
             // Reads the 3-character count at offset 39. A non-numeric count throws, because this
             // method has no try block.
-            Int32 tempDataCount = Convert.ToInt32(Encoding.UTF8.GetString(data, offset, 3));
+            Int32 tempDataCount = Convert.ToInt32(Encoding.UTF8.GetString(data, offset, COUNT_LEN));
 
             // 43 = 1 + 2 + 2 + 1 + 20 + 5 + 5 + 2 + 2 + 3. Each defect adds 55 bytes. For example,
             // 2 defects require a 153-byte payload. The full count is used here, while parsing
@@ -2601,7 +2601,7 @@ public static class SYVOTIX_CellTest
             Int32 offset = 1 + EQPTYPE_LEN + COMMAND_LEN + TYPE_LEN + PROPERTY_LEN + ALST_LEN + ALCD_LEN
                 + ALID_LEN + ALTX_LEN + UNITID_LEN;
             // Reads the 2-character count at offset 120, after the fixed header and alarm fields.
-            Int32 tempDataCount = Convert.ToInt32(Encoding.UTF8.GetString(data, offset, 2));
+            Int32 tempDataCount = Convert.ToInt32(Encoding.UTF8.GetString(data, offset, COUNT_LEN));
 
             // 121 = 1 + 2 + 2 + 1 + 1 + 2 + 10 + 80 + 20 + 2 + 20. Each count adds 20 bytes.
             if (dataLength - 2 == 121 + (20 * tempDataCount)) // 121: length except STX, ETX
